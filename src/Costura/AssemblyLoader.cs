@@ -25,6 +25,7 @@ namespace Costura
             assemblyNames.Add("commandline", "costura.commandline.dll.zip");
         }
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Attach()
         {
             var currentDomain = AppDomain.CurrentDomain;
