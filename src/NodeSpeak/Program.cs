@@ -11,7 +11,7 @@ namespace NodeSpeak
         {
             var opts = new Options();
             var p = new Parser();
-            if (p.ParseArguments(args, opts))
+            if (p.ParseArguments(args, opts) && (!opts.ToWav || opts.Output != null))
             {
                 // SelectVoice throws if no installed voice has exactly this name, so a mistyped
                 // voice stops the program before anything is spoken.

@@ -42,6 +42,7 @@ namespace NodeSpeak.Tests
         [Theory]
         [InlineData("-i hi")]
         [InlineData("--help")]
+        [InlineData("-i hi -v \"English (America)\" -w")]
         public void PrintsUsageWhenArgumentsDoNotBind(string args)
         {
             var process = Run(args);
